@@ -20,9 +20,13 @@ public sealed class JobTests : IClassFixture<Site>
             launch.WaitForExit();
             Assert.Contains($"&quot;{site.App}/ReBlocksLauncher.exe&quot; &quot;%1&quot;", launch.Handler());
         }
-        using Launch refused = new(site.CopyApp("ftp://127.0.0.1/"), null, false);
-        refused.WaitFor("Set a valid website origin in launcher.json.");
-        Assert.False(Directory.Exists(Path.Combine(refused.Home, ".mono/registry/CurrentUser/software/classes/reblocks")));
+        string badOrigin = site.CopyApp("ftp://127.0.0.1/");
+        using (Launch refused = new(badOrigin, null, false))
+        {
+            refused.WaitFor("Set a valid website origin in launcher.json.");
+            Assert.False(Directory.Exists(Path.Combine(refused.Home, ".mono/registry/CurrentUser/software/classes/reblocks")));
+        }
+        Directory.Delete(Path.GetDirectoryName(badOrigin)!, true);
     }
 
     [Fact]

@@ -80,12 +80,46 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job6_Update_InstallsTheReleaseAndPlaysFromTheInstalledLauncher()
+    public void Job6_Update_InstallsTheRelease_OrHandsTheLinkToAnInstalledLauncherAtItsVersion()
     {
-        using Launch launch = new(site.App, null, true, site.Play(Session()));
-        launch.WaitFor($"client arguments: -script | delay(2, function() dofile('rbxasset://reblocks-solo.lua'); " +
-            $"reblocksStart('builder_1', true, false, {{}}, true, {{}}) end) | {launch.InstallRoot}/places/Baseplate.rbxl");
-        Assert.Contains($"&quot;{launch.InstallRoot}/ReBlocksLauncher.exe&quot; &quot;%1&quot;", launch.Handler());
+        using (Launch launch = new(site.App, null, true, site.Play(Session())))
+        {
+            launch.WaitFor($"client arguments: -script | delay(2, function() dofile('rbxasset://reblocks-solo.lua'); " +
+                $"reblocksStart('builder_1', true, false, {{}}, true, {{}}) end) | {launch.InstallRoot}/places/Baseplate.rbxl");
+            Assert.Contains($"&quot;{launch.InstallRoot}/ReBlocksLauncher.exe&quot; &quot;%1&quot;", launch.Handler());
+        }
+        string home = Site.NewFolder();
+        string installed = Path.Combine(home, ".local/share/ReBlocks");
+        Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+        Directory.Move(site.CopyApp(Site.Origin), installed);
+        using Launch handedOver = new(site.App, home, true, site.Play(Session()));
+        handedOver.WaitFor($"| {installed}/places/Baseplate.rbxl");
+        Assert.Contains($"&quot;{installed}/ReBlocksLauncher.exe&quot; &quot;%1&quot;", handedOver.Handler());
+        Assert.Empty(Directory.GetDirectories(home, "ReBlocks-download-*"));
+    }
+
+    [Fact]
+    public void Play_RefusesAnotherSite_AnotherEra_AnUnlistedMap_ABadName_AndAChangedClient()
+    {
+        (string link, string message)[] refusals =
+        {
+            (site.Play(Session()).Replace("%3A5091", "%3A5092"), "This Play link is for a different website or has an invalid ticket."),
+            (site.Play(Session(era: "2008")), "This launcher plays games on the 2010 client."),
+            (site.Play(Session(map: "Other.rbxl")), "This game does not have a local map in the launcher."),
+            (site.Play(Session(username: "no'quote")), "The website returned an invalid player name."),
+        };
+        foreach ((string link, string message) in refusals)
+        {
+            using Launch launch = new(site.App, null, false, link);
+            launch.WaitFor(message);
+        }
+        string changed = site.CopyApp(Site.Origin);
+        File.AppendAllText(Path.Combine(changed, "clients/2010/RobloxApp.exe"), " ");
+        using (Launch launch = new(changed, null, false, site.Play(Session())))
+        {
+            launch.WaitFor("The client build did not match its package manifest.");
+        }
+        Directory.Delete(Path.GetDirectoryName(changed)!, true);
     }
 
     [Fact]

@@ -63,8 +63,8 @@ public sealed class Site : IDisposable
     }
 
     /// <summary>
-    /// Requests go through curl: Mono's sockets in this process, which also starts and ends
-    /// processes, were seen to hang.
+    /// Requests go through curl: HttpClient requests from this test process were seen to hang
+    /// under Mono while launches ran.
     /// </summary>
     private static string Curl(string arguments)
     {

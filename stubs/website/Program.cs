@@ -16,6 +16,13 @@ app.UseWebSockets();
 ConcurrentDictionary<string, JsonObject> sessions = new();
 ConcurrentDictionary<string, bool> tokens = new();
 string? release = app.Configuration["release"] is string given ? Path.GetFullPath(given) : null;
+// The release file is fixed for the site's lifetime, so its manifest is read once.
+object? manifest = release is null ? null : new
+{
+    version = app.Configuration["version"],
+    sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(release))),
+    size = new FileInfo(release).Length,
+};
 
 app.MapPost("/play", (JsonObject session, HttpRequest request) =>
 {
@@ -41,12 +48,7 @@ app.MapGet("/api/launcher/hat/{key}/{part}.{extension}", (string key, int part, 
     return extension is "mesh" or "png" && File.Exists(file) ? Results.File(file) : Results.NotFound();
 });
 
-app.MapGet("/api/launcher/release", () => release is null ? Results.NotFound() : Results.Json(new
-{
-    version = app.Configuration["version"],
-    sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(release))),
-    size = new FileInfo(release).Length,
-}));
+app.MapGet("/api/launcher/release", () => manifest is null ? Results.NotFound() : Results.Json(manifest));
 
 app.MapGet("/api/launcher/download", () =>
     release is null ? Results.NotFound() : Results.File(release, "application/zip"));

@@ -481,7 +481,14 @@ internal sealed class LauncherWindow : Form
         }
         else if (installed.Count > 0)
         {
-            sessionMap = CreateClassicMap(mapPath, installed, sessionMap);
+            try
+            {
+                sessionMap = CreateClassicMap(mapPath, installed, sessionMap);
+            }
+            catch
+            {
+                RemoveSessionMap(sessionMap); throw;
+            }
             mapPath = sessionMap;
         }
         start.ArgumentList.Add("-script");

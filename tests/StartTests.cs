@@ -3,17 +3,17 @@ using Xunit;
 
 namespace ReBlocksLauncher.Tests;
 
-public sealed class JobTests : IClassFixture<Site>
+public sealed class StartTests : IClassFixture<Site>
 {
     private readonly Site site;
 
-    public JobTests(Site site) => this.site = site;
+    public StartTests(Site site) => this.site = site;
 
     private static string Session(string extra = "", string era = "2010", string map = "Baseplate.rbxl", string username = "builder_1") =>
         $$"""{"place": {"name": "Baseplate", "era": "{{era}}", "map": "{{map}}"}, "user": {"username": "{{username}}", "verified": true, "officialAdmin": false, "isStaff": false}{{extra}}}""";
 
     [Fact]
-    public void Job1_RegistersTheHandlerForThisExe_AndNothingForABadOrigin()
+    public void RegistersTheHandlerForThisExe_AndNothingForABadOrigin()
     {
         using (Launch launch = new(site.App, null, false))
         {
@@ -30,7 +30,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job2_SoloPlay_StartsTheClientWithTheSoloBootstrap_AndTheTicketOnlyOnce()
+    public void SoloPlay_StartsTheClientWithTheSoloBootstrap_AndTheTicketOnlyOnce()
     {
         string link = site.Play(Session(""", "avatar": {"colors": {"parts": {"head": "#FF8000", "torso": "red"}}}"""));
         using (Launch launch = new(site.App, null, false, link))
@@ -44,7 +44,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job3_UploadedPlace_ReplacesTheBundledMap()
+    public void UploadedPlace_ReplacesTheBundledMap()
     {
         string place = Convert.ToBase64String(Encoding.UTF8.GetBytes("""<roblox version="4"><Item class="Workspace" referent="A"/></roblox>"""));
         using Launch launch = new(site.App, null, false, site.Play(Session($", \"placeData\": \"{place}\"")));
@@ -53,7 +53,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public async Task Job4_MultiplayerJoin_RelaysTheClientsDatagramThroughTheWebsite()
+    public async Task MultiplayerJoin_RelaysTheClientsDatagramThroughTheWebsite()
     {
         using Launch launch = new(site.App, null, false, site.Play(Session(""", "multiplayer": {"gameId": 123456789}""")));
         Assert.EndsWith("/Connecting.rbxl", launch.WaitFor("client arguments:"));
@@ -64,7 +64,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job5_Hats_AreInstalledAndWrittenIntoTheSessionMap()
+    public void Hats_AreInstalledAndWrittenIntoTheSessionMap()
     {
         using Launch launch = new(site.App, null, false, site.Play(Session(
             """, "legacyHats": [{"key": "catalog-7-0123456789abcdef", "mount": "head", "parts": 2}, {"key": "archive-1", "mount": "torso"}]""")));
@@ -80,7 +80,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job6_Update_InstallsTheRelease_OrHandsTheLinkToAnInstalledLauncherAtItsVersion()
+    public void Update_InstallsTheRelease_OrHandsTheLinkToAnInstalledLauncherAtItsVersion()
     {
         using (Launch launch = new(site.App, null, true, site.Play(Session())))
         {
@@ -123,7 +123,7 @@ public sealed class JobTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job7_Update_InstallsNothingFromAnArchiveWhoseHashDiffers()
+    public void Update_InstallsNothingFromAnArchiveWhoseHashDiffers()
     {
         string home = Site.NewFolder();
         string archive = Path.Combine(home, "release.zip");

@@ -282,7 +282,7 @@ internal sealed class LauncherWindow : Form
             }
             SetStage(25, "Checking your Play ticket…");
             using HttpResponseMessage response = await Http.PostAsJsonAsync(
-                new Uri(endpoint, "api/launcher/redeem"), new { ticket }, (JsonSerializerOptions?)null);
+                new Uri(endpoint, "api/launcher/redeem"), new { ticket });
             // A 401 is turned into a clear message before EnsureSuccessStatusCode, which would
             // otherwise report only a generic HTTP failure.
             if (response.StatusCode == HttpStatusCode.Unauthorized)

@@ -340,7 +340,6 @@ internal sealed class LauncherWindow : Form
     {
         try
         {
-            const string era = PlayEra;
             Uri endpoint = Endpoint();
             using OpenFileDialog dialog = new()
             {
@@ -349,10 +348,10 @@ internal sealed class LauncherWindow : Form
                 CheckFileExists = true,
             };
             if (dialog.ShowDialog() != DialogResult.OK) return;
-            string clientDirectory = Path.Combine(root, "clients", era);
+            string clientDirectory = Path.Combine(root, "clients", PlayEra);
             // The executable is started only after its hash matches the manifest; the chosen place
             // file is its single argument.
-            ProcessStartInfo editor = new(VerifyBuildAsync(clientDirectory, era).GetAwaiter().GetResult())
+            ProcessStartInfo editor = new(VerifyBuildAsync(clientDirectory, PlayEra).GetAwaiter().GetResult())
             {
                 WorkingDirectory = clientDirectory,
                 UseShellExecute = false,
